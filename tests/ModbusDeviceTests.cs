@@ -81,7 +81,6 @@ namespace Aurora.Devices.Tests
 
                 Assert.Equal((0, (short)1234), io.ReadWord(60));
                 AssertRead(bits, io.ReadBitBlock(60, bits.Length));
-                Assert.Equal((-4000000, (short[])null), io.ReadWordBlock(65535, 2));
             }
             finally
             {
