@@ -41,7 +41,7 @@ namespace Aurora.Devices.Tests
 
         public static DigitalIOMap Map(object conn) => new DigitalIOMap { ConnConfig = conn };
 
-        public DigitalIOMap Tcp(int slave = Slave) => Map(new ModbusTcpIpConnConfig { Address = $"127.0.0.1:{Port}", Slave = slave });
+        public DigitalIOMap Tcp() => Map(new ModbusTcpIpConnConfig { Address = $"127.0.0.1:{Port}", Slave = Slave });
 
         public static DigitalIOMap Serial() => Map(new ModbusSerialConnConfig
         {

@@ -5,12 +5,10 @@ namespace Aurora.Devices.Tests
 {
     public class ModbusDeviceTests : IClassFixture<ModbusDevice>, IDisposable
     {
-        private readonly ModbusDevice mDevice;
         private readonly ModbusDigitalIO mIO = new ModbusDigitalIO();
 
         public ModbusDeviceTests(ModbusDevice device)
         {
-            mDevice = device;
             Assert.Equal(0, mIO.Activate(device.Tcp()));
         }
 

@@ -25,7 +25,7 @@ namespace Aurora.Api.Devices
         /// </summary>
         public static int Length(List<(int Address, string Name)> block)
         {
-            if (block == null || block.Count == 0)
+            if (block.Count == 0)
                 return 0;
             return block.Max(b => b.Address) - block.Min(b => b.Address) + 1;
         }
