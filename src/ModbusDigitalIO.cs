@@ -272,10 +272,9 @@ namespace Aurora.Devices
             if (!IsActivated)
                 return Hermes.E.C(-2000000, -7000, 0);
 
-            // The int is converted to float before it is written, so the device gets float bits
-            // and not the integer's bits. Values above 2^24 can lose precision, for example
-            // 16777217 is written as 16777216.
-            return WriteFloat_NOLOCK((ushort)address, value);
+            // The int's bits are handed on unchanged as a float, so the device gets the integer's
+            // four bytes, low word first.
+            return WriteFloat_NOLOCK((ushort)address, BitConverter.Int32BitsToSingle(value));
         }
 
         internal int WriteFloat_NOLOCK(ushort address, float value)
@@ -320,9 +319,8 @@ namespace Aurora.Devices
 
             try
             {
-                // All of bits is sent and count is ignored, so the array length decides how many
-                // coils are written.
-                mModbusMaster.WriteMultipleCoils(BitConverter.GetBytes(mSlave)[0], (ushort)address, bits);
+                // Only the first count bits are written.
+                mModbusMaster.WriteMultipleCoils(BitConverter.GetBytes(mSlave)[0], (ushort)address, bits?.Take(count).ToArray());
             }
             catch (Exception e)
             {
@@ -341,9 +339,9 @@ namespace Aurora.Devices
 
             try
             {
-                // Each short is reinterpreted bit for bit as ushort, so -1 is sent as 0xFFFF.
-                // count is ignored here too.
-                mModbusMaster.WriteMultipleRegisters(BitConverter.GetBytes(mSlave)[0], (ushort)address, words?.Select(b => (ushort)b).ToArray());
+                // Each of the first count shorts is reinterpreted bit for bit as ushort, so -1 is
+                // sent as 0xFFFF.
+                mModbusMaster.WriteMultipleRegisters(BitConverter.GetBytes(mSlave)[0], (ushort)address, words?.Take(count).Select(b => (ushort)b).ToArray());
             }
             catch (Exception e)
             {
@@ -435,9 +433,8 @@ namespace Aurora.Devices
                 return (Hermes.E.C(-2000000, -7000, 0), default);
 
             (int result, float ret_value) = ReadFloat_NOLOCK((ushort)address);
-            // Reads the two registers as a float and truncates it to int, which mirrors
-            // WriteDoubleWord. A stored 3.9f comes back as 3.
-            return (result, (int)ret_value);
+            // Takes the bits of the two registers back as an int, which mirrors WriteDoubleWord.
+            return (result, BitConverter.SingleToInt32Bits(ret_value));
         }
 
         internal (int error, float value) ReadFloat_NOLOCK(ushort address)

@@ -51,6 +51,10 @@ namespace Aurora.Devices.Tests
         {
             Assert.Equal(0, mIO.WriteDoubleWord(20, -123456));
             Assert.Equal((0, -123456), mIO.ReadDoubleWord(20));
+
+            Assert.Equal(0, mIO.WriteDoubleWord(20, 16777217));
+            AssertRead(new short[] { 0x0001, 0x0100 }, mIO.ReadWordBlock(20, 2));
+            Assert.Equal((0, 16777217), mIO.ReadDoubleWord(20));
         }
 
         [Fact]
@@ -64,6 +68,11 @@ namespace Aurora.Devices.Tests
 
             AssertRead(bits, mIO.ReadBitBlock(40, bits.Length));
             AssertRead(words, mIO.ReadWordBlock(50, words.Length));
+
+            Assert.Equal(0, mIO.WriteBitBlock(40, new[] { false, true }, 1));
+            Assert.Equal(0, mIO.WriteWordBlock(50, new short[] { 7, 8 }, 1));
+            AssertRead(new[] { false, false }, mIO.ReadBitBlock(40, 2));
+            AssertRead(new short[] { 7, -2 }, mIO.ReadWordBlock(50, 2));
         }
 
         [Fact]
