@@ -74,7 +74,7 @@ namespace Aurora.Devices
 
         protected override int DoActivate(IDeviceConfig devConfig)
         {
-            var y = ToJson(devConfig);
+            ToJson(devConfig);
             return Active(devConfig);
         }
 
@@ -237,8 +237,7 @@ namespace Aurora.Devices
             catch (Exception e)
             {
                 LOG.E($"ERROR: fail to write bit - address: 0x{address:X}\n{e.ToString()}");
-                var result = -4000000;
-                return result;
+                return -4000000;
             }
             return 0;
         }
@@ -296,8 +295,7 @@ namespace Aurora.Devices
             catch (Exception e)
             {
                 LOG.E($"ERROR: fail to write registers - address: 0x{address:X}\n{e.ToString()}");
-                var result = -4000000;
-                return result;
+                return -4000000;
             }
             return 0;
         }
@@ -325,8 +323,7 @@ namespace Aurora.Devices
             catch (Exception e)
             {
                 LOG.E($"ERROR: fail to write registers - address: 0x{address:X}\n{e.ToString()}");
-                var result = -4000000;
-                return result;
+                return -4000000;
             }
             return 0;
         }
@@ -346,8 +343,7 @@ namespace Aurora.Devices
             catch (Exception e)
             {
                 LOG.E($"ERROR: fail to write registers - address: 0x{address:X}\n{e.ToString()}");
-                var result = -4000000;
-                return result;
+                return -4000000;
             }
             return 0;
         }
@@ -447,9 +443,7 @@ namespace Aurora.Devices
             // writes, so a value written and then read back comes out the same. Registers 0x0000,
             // 0x3F80 give 1.0f.
             byte[] bytes = { ((byte)(value[0] & 0xFF)), (byte)(value[0] >> 8 & 0xFF), (byte)(value[1] & 0xFF), (byte)(value[1] >> 8 & 0xFF) };
-            var result = value != null ? 0 : -4000000;
-
-            return (result, BitConverter.ToSingle(bytes, 0));
+            return (0, BitConverter.ToSingle(bytes, 0));
         }
 
         [DoNotLog]
