@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 
 namespace Aurora.Devices
 {
-    public class ModbusDigitalIO : Aurora.Api.Devices.DigitalIO
+    public class ModbusDigitalIO : DigitalIO
     {
         #region Properties
         private SerialPort mSerialPort;
@@ -23,13 +23,13 @@ namespace Aurora.Devices
         private ModbusTcpIpConnConfig mTcpIpConfig;
         private int mSlave;
 
-        private static readonly Aurora.Api.Logger LOG = new Aurora.Api.Logger("Modbus");
+        private static readonly Logger LOG = new Logger("Modbus");
         #endregion
 
         #region Functions
         public ModbusDigitalIO() : base()
         {
-            Type = Api.DeviceType.ModbusIO;
+            Type = DeviceType.ModbusIO;
         }
 
         public static ModbusDigitalIO? CreateMock()
@@ -51,22 +51,22 @@ namespace Aurora.Devices
                 BI = new
                 {
                     Start = map.BitInputs.FirstOrDefault().Item1,
-                    Length = Aurora.Api.Devices.DigitalIOMap.Length(map.BitInputs),
+                    Length = DigitalIOMap.Length(map.BitInputs),
                 },
                 BO = new
                 {
                     Start = map.BitOutputs.FirstOrDefault().Item1,
-                    Length = Aurora.Api.Devices.DigitalIOMap.Length(map.BitOutputs)
+                    Length = DigitalIOMap.Length(map.BitOutputs)
                 },
                 WI = new
                 {
                     Start = map.WordInputs.FirstOrDefault().Item1,
-                    Length = Aurora.Api.Devices.DigitalIOMap.Length(map.WordInputs)
+                    Length = DigitalIOMap.Length(map.WordInputs)
                 },
                 WO = new
                 {
                     Start = map.WordOutputs.FirstOrDefault().Item1,
-                    Length = Aurora.Api.Devices.DigitalIOMap.Length(map.WordOutputs)
+                    Length = DigitalIOMap.Length(map.WordOutputs)
                 },
             };
             return JsonConvert.SerializeObject(obj);
@@ -138,10 +138,10 @@ namespace Aurora.Devices
                         mTcpIpConfig = tcpipConfig;
                         mSlave = tcpipConfig.Slave;
                         success = ActiveTcpIp(tcpipConfig);
-                        // Both casts happen after activation. If activation failed, the master may
+                        // Both assignments happen after activation. If activation failed, the master may
                         // be null or left over from an earlier connection, so the error code
                         // returned here must be checked.
-                        mModbusMaster = mModbusTcpIp as ModbusMaster;
+                        mModbusMaster = mModbusTcpIp;
                         break;
                     }
 
@@ -150,12 +150,12 @@ namespace Aurora.Devices
                         mSerialConfig = serialConfig;
                         mSlave = serialConfig.Slave;
                         success = ActiveSerial(serialConfig);
-                        mModbusMaster = mModbusSerial as ModbusMaster;
+                        mModbusMaster = mModbusSerial;
                         break;
                     }
 
                 default:
-                    LOG.W(format: $"Warning : wrong config {config}");
+                    LOG.W($"Warning : wrong config {config}");
                     break;
             }
 
@@ -306,7 +306,7 @@ namespace Aurora.Devices
             if (!IsActivated)
                 return Hermes.E.C(-2000000, -7000, 0);
 
-            return WriteFloat_NOLOCK((ushort)address, (float)word);
+            return WriteFloat_NOLOCK((ushort)address, word);
         }
 
         [DoNotLog]
