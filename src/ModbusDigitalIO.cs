@@ -301,12 +301,12 @@ namespace Aurora.Devices
         }
 
         [DoNotLogAttribute]
-        public override int WriteReal(int address, float word)
+        public override int WriteReal(int address, float value)
         {
             if (!IsActivated)
                 return Hermes.E.C(-2000000, -7000, 0);
 
-            return WriteFloat_NOLOCK((ushort)address, word);
+            return WriteFloat_NOLOCK((ushort)address, value);
         }
 
         [DoNotLog]
@@ -354,10 +354,10 @@ namespace Aurora.Devices
             if (!IsActivated)
                 return (Hermes.E.C(-2000000, -7000, 0), default);
 
-            (int result, bool[] test_value) = ReadBit_NOLOCK((ushort)address);
-            // On failure test_value is null, so the bit reported is false along with the error
+            (int result, bool[] bits) = ReadBit_NOLOCK((ushort)address);
+            // On failure bits is null, so the bit reported is false along with the error
             // code.
-            return (result, test_value != null && test_value[0]);
+            return (result, bits != null && bits[0]);
         }
 
         internal (int error, bool[] value) ReadBit_NOLOCK(ushort address, ushort count = 1)
@@ -447,7 +447,7 @@ namespace Aurora.Devices
         }
 
         [DoNotLog]
-        public override (int error, float word) ReadReal(int address)
+        public override (int error, float real) ReadReal(int address)
         {
             if (!IsActivated)
                 return (Hermes.E.C(-2000000, -7000, 0), default);

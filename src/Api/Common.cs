@@ -16,8 +16,8 @@ namespace Aurora.Api
             mName = name;
         }
 
-        public void E(string format) => Write("ERROR", format);
-        public void W(string format) => Write("WARN", format);
+        public void E(string message) => Write("ERROR", message);
+        public void W(string message) => Write("WARN", message);
 
         private void Write(string level, string message)
         {

@@ -55,13 +55,13 @@ namespace Aurora.Api.Devices
         public abstract int WriteBit(int address, bool bit);
         public abstract int WriteWord(int address, short value);
         public abstract int WriteDoubleWord(int address, int value);
-        public abstract int WriteReal(int address, float word);
+        public abstract int WriteReal(int address, float value);
         public abstract int WriteBitBlock(int address, bool[] bits, int count);
         public abstract int WriteWordBlock(int address, short[] words, int count);
         public abstract (int error, bool bit) ReadBit(int address);
         public abstract (int error, short word) ReadWord(int address);
         public abstract (int error, int doubleword) ReadDoubleWord(int address);
-        public abstract (int error, float word) ReadReal(int address);
+        public abstract (int error, float real) ReadReal(int address);
         public abstract (int error, bool[] bits) ReadBitBlock(int address, int count);
         public abstract (int error, short[] words) ReadWordBlock(int address, int count);
     }
