@@ -242,7 +242,7 @@ namespace Aurora.Devices
             return 0;
         }
 
-        [DoNotLogAttribute]
+        [DoNotLog]
         public override int WriteWord(int address, short value)
         {
             if (!IsActivated)
@@ -300,7 +300,7 @@ namespace Aurora.Devices
             return 0;
         }
 
-        [DoNotLogAttribute]
+        [DoNotLog]
         public override int WriteReal(int address, float value)
         {
             if (!IsActivated)
